@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DALTAVIO;
+
+public partial class App : Application
+{
+}
