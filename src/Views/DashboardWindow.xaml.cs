@@ -127,10 +127,8 @@ public partial class DashboardWindow : Window
     private void UpdateConnTime()
     {
         if (_connStart == null) { ValConnTime.Text = "00:00:00"; return; }
-        // The span is shown with hh, so after 24 hours the count wraps, for example 25 hours shows
-        // as 01:00:00.
         var dt = DateTime.Now - _connStart.Value;
-        ValConnTime.Text = dt.ToString(@"hh\:mm\:ss");
+        ValConnTime.Text = $"{(int)dt.TotalHours:00}:{dt:mm\\:ss}";
     }
 
     private async Task RefreshIpAsync()
@@ -573,7 +571,7 @@ public partial class DashboardWindow : Window
         catch { }
         // The login window opens before this one closes, so the application keeps an open window
         // the whole time.
-        new LoginWindow(autoLogin: true).Show();
+        new LoginWindow(skipAutoLogin: true).Show();
         Close();
     }
 
