@@ -40,7 +40,7 @@ public partial class DashboardWindow : Window
         UpdateServerUi();
 
         ApplyLang();
-        Lang.Changed += () => ApplyLang();
+        Lang.Changed += ApplyLang;
 
         // Start disconnected.
         SetDisconnectedUi();
@@ -61,9 +61,11 @@ public partial class DashboardWindow : Window
 
         Loaded += OnLoaded;
         // On close the tunnel is removed and the session logged out, in that order, after stopping
-        // timers so no tick runs during teardown.
+        // timers so no tick runs during teardown. The language handler goes too, so the closed
+        // window is no longer held and updated.
         Closed += async (_, _) =>
         {
+            Lang.Changed -= ApplyLang;
             try { _connCts?.Cancel(); } catch { }
             _ipTimer.Stop(); _connTimer.Stop(); _hbTimer.Stop();
             try
@@ -309,7 +311,9 @@ public partial class DashboardWindow : Window
                                 wssHost: wg.WssHost, wssPort: wg.WssPort, wssPath: wg.WssPath), ct);
                     }
 
-                    if (ok1)
+                    // A disconnect clicked while Connect ran wins: the node then counts as failed,
+                    // so the tunnel it brought up is removed below and the loop stops.
+                    if (ok1 && !ct.IsCancellationRequested)
                     {
                         // A successful Connect is not enough on its own; the tunnel must still be
                         // running when checked, or the node counts as failed.
@@ -365,6 +369,13 @@ public partial class DashboardWindow : Window
             // The result of Connect is used only as the failure message; whether the link is up
             // comes from this check.
             var (vpnUp, _, exitIp) = await VpnService.VerifyConnectionAsync();
+            // A disconnect clicked while dialing or verifying wins; its hang-up may have come before
+            // the dial, so the link is dropped once more.
+            if (ct.IsCancellationRequested)
+            {
+                await Task.Run(() => VpnService.ForceDisconnectAndWait(maxWaitMs: 1500));
+                return;
+            }
             _connected = vpnUp;
 
             if (_connected)
@@ -521,6 +532,8 @@ public partial class DashboardWindow : Window
                 else
                     await Task.Run(() => VpnService.ForceDisconnectAndWait(maxWaitMs: 1500));
                 _connected = false;
+                _connStart = null;
+                _connTimer.Stop();
                 SetDisconnectedUi();
             }
         }

@@ -24,8 +24,10 @@ public partial class LoginWindow
         InitializeComponent();
         WindowIcon.Apply(this, "assets/super.ico", "assets/app.ico");
         ApplyLang();
-        // Language toggles re-run ApplyLang so every label follows the current language.
-        Lang.Changed += () => ApplyLang();
+        // Language toggles re-run ApplyLang so every label follows the current language, until the
+        // window closes.
+        Lang.Changed += ApplyLang;
+        Closed += (_, _) => Lang.Changed -= ApplyLang;
 
         // Enter in the password box starts sign-in without awaiting it. Errors surface through the
         // status line.
@@ -149,6 +151,9 @@ public partial class LoginWindow
 
     private async Task DoLogin()
     {
+        // The button is disabled while a sign-in (or a repair) runs, so Enter and auto-login start
+        // no second one.
+        if (!LoginBtn.IsEnabled) return;
         string user = UserBox.Text.Trim();
         string pass = PassBox.Password;
         if (user == "" || pass == "")
