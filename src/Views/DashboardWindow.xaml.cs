@@ -164,8 +164,8 @@ public partial class DashboardWindow : Window
 
     private void UpdateServerUi()
     {
-        var p = (_user?.Protocol ?? "wireguard").ToUpperInvariant();
-        RbIkev2.Content = p;
+        var protocol = (_user?.Protocol ?? "wireguard").ToUpperInvariant();
+        RbProtocol.Content = protocol;
     }
 
     private async void OnConnectClick(object sender, RoutedEventArgs e)
@@ -540,8 +540,8 @@ public partial class DashboardWindow : Window
         catch { }
         try
         {
-            var d = await Task.Run(() => WgService.SafeRepairNetwork());
-            MessageBox.Show(Lang.T("RepairNetworkDone") + "\n(" + d + ")", Lang.T("RepairNetwork"), MessageBoxButton.OK, MessageBoxImage.Information);
+            var log = await Task.Run(() => WgService.SafeRepairNetwork());
+            MessageBox.Show(Lang.T("RepairNetworkDone") + "\n(" + log + ")", Lang.T("RepairNetwork"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {

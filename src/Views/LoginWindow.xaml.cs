@@ -349,9 +349,9 @@ public partial class LoginWindow
             if (!_selectConnecting) { StopSlowHint(); return; }
             // Elapsed whole seconds since the attempt started. Nothing is shown before 12, and at
             // 15 seconds the hint reads "... (15s)".
-            int i = (int)(DateTime.Now - _selectStart).TotalSeconds;
-            if (i < SlowHintSeconds) return;
-            ShowStatus(Lang.T("ConnSlow") + " (" + i + "s)");
+            int elapsed = (int)(DateTime.Now - _selectStart).TotalSeconds;
+            if (elapsed < SlowHintSeconds) return;
+            ShowStatus(Lang.T("ConnSlow") + " (" + elapsed + "s)");
         };
         _slowTimer.Start();
     }
