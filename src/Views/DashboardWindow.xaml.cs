@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using DALTAVIO.Core;
-using Button = System.Windows.Controls.Button;
-using Control = System.Windows.Controls.Control;
 
 namespace DALTAVIO.Views;
 
@@ -30,7 +28,7 @@ public partial class DashboardWindow : Window
         _user = user;
         _currentServer = user.Server;
         Height = 500; Width = 380;
-        Core.WindowIcon.Apply(this, "assets/super.ico", "assets/app.ico");
+        WindowIcon.Apply(this, "assets/super.ico", "assets/app.ico");
 
         // Populate info
         AccountText.Text = user.Username;
@@ -271,11 +269,10 @@ public partial class DashboardWindow : Window
                     bool useWss = wg.WssEnabled
                         && !string.IsNullOrEmpty(wg.WssHost)
                         && !string.IsNullOrEmpty(wg.WssPath);
-                    var attemptConfig = wg.Config;
                     // The first try uses the issued config as is, over plain UDP, and removes any
                     // existing tunnel before installing.
                     var (ok1, msg1) = await Task.Run(() =>
-                        WgService.Connect(_user.Username, attemptConfig, reinstall: false,
+                        WgService.Connect(_user.Username, wg.Config, reinstall: false,
                             uninstallFirst: true, forceRefreshKeys: false, useWss: false,
                             wssHost: null, wssPort: 443, wssPath: null), ct);
 

@@ -162,7 +162,6 @@ public partial class LoginWindow
             return;
         }
 
-        string? sel = null;
         LoginBtn.IsEnabled = false;
         LoginBtn.Content = Lang.T("LoggingIn");
         ShowStatus(null);
@@ -170,7 +169,7 @@ public partial class LoginWindow
         LoginResult res;
         try
         {
-            res = await ApiClient.LoginAsync(user, pass, null, sel, CancellationToken.None);
+            res = await ApiClient.LoginAsync(user, pass, null, null, CancellationToken.None);
         }
         catch (OperationCanceledException)
         {
