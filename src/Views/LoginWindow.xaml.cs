@@ -324,7 +324,8 @@ public partial class LoginWindow
     }
 
     /// <summary>
-    /// 进入"连接中"状态：登录按钮变红色"取消"，12 秒后提示较慢。
+    /// Enters the connecting state: the sign-in button turns into a red "Cancel", and after
+    /// SlowHintSeconds a hint says the connection is slow.
     /// </summary>
     private void EnterSelectBusy(string statusLabel)
     {
@@ -362,7 +363,8 @@ public partial class LoginWindow
         _slowTimer = null;
     }
 
-    /// <summary>登录中点"取消"：取消所有进行中的操作、Stop VPN、清理，按钮复位。</summary>
+    /// <summary>"Cancel" while connecting: cancels all running work, stops the VPN, cleans up and
+    /// resets the button.</summary>
     private async Task CancelSelectConnectAsync()
     {
         LoginBtn.IsEnabled = false;
@@ -428,8 +430,8 @@ public partial class LoginWindow
             _selectUser.Username, _selectUser.Password);
     }
 
-    /// <summary>从选节点模式断开 VPN，回到等待连接状态。
-    /// ★ 所有 Stop 都不发通知，下线只交给踢线通知。</summary>
+    /// <summary>Disconnects the VPN from select mode and returns to waiting for a connect.
+    /// No stop sends a notice; going offline is announced only by the kick notice.</summary>
     private async Task DisconnectSelectAsync()
     {
         LoginBtn.IsEnabled = false;
